@@ -331,13 +331,14 @@ namespace evritra.mivenor.service.framework.devicemgt
 
         /// <summary>
         /// Loops while adb lists the device and the package is present, retrying the uninstall
-        /// every second until the output contains SUCCESS. There is no attempt limit, so the loop
-        /// ends only on success, when the package is gone, or when the device leaves.
+        /// every second until the output contains SUCCESS. After 10 attempts it gives up and leaves
+        /// the rest to install -r.
         /// </summary>
         private void UnInstallApk(string deviceId)
         {
             LogHelper.LogInstance.Debug<AdbConnectionMonitor>(" private void UnInstallApk() entered");
-            while (AdbCommandHandler.CheckDeviceConnectedByDeviceId(deviceId) && ApkIsExistDevice(deviceId))
+            int times = 0;
+            while (times++ < 10 && AdbCommandHandler.CheckDeviceConnectedByDeviceId(deviceId) && ApkIsExistDevice(deviceId))
             {
                 LogHelper.LogInstance.Debug<AdbConnectionMonitor>("App existed ,try uninstall apk");
                 string response = AdbCommandHandler.RunCmdIfDeviceExist(deviceId, $"uninstall com.lmsa.lmsaappclient", 20000);
@@ -625,10 +626,11 @@ namespace evritra.mivenor.service.framework.devicemgt
                 }
             }
 
-            // Without a command channel nothing new is stored in Device.Instance, and connected
-            // stays false.
+            // Without a command channel nothing new is stored in Device.Instance, the forwards made
+            // for the pings are removed, and connected stays false.
             if (msgManager == null)
             {
+                RemoveForward(deviceId);
                 return;
             }
 
@@ -845,63 +847,70 @@ namespace evritra.mivenor.service.framework.devicemgt
             {
                 return;
             }
-            // The timer is disposed before the attempt and none is created here, so this timer
-            // stops reconnecting; a new one comes only with a later Online event.
-            tempTimer?.Dispose();
-            lock (Device.Instance.AsyncLock)
+            // The timer is paused for the attempt and resumed after it, however it ends, so a later
+            // drop is reconnected too; a timer disposed meanwhile stays disposed.
+            tempTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            try
             {
-                if (!preDeviceId.Equals(deviceId))
+                lock (Device.Instance.AsyncLock)
                 {
-                    LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but prev id not equals current id,cancel reconnect");
-                    return;
-                }
-
-                // A manually closed channel is not reconnected.
-                if (socket.IsManualClose)
-                {
-                    LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but  main channel is manusl close,cancel reconnect");
-                    return;
-                }
-
-                if (!AdbCommandHandler.CheckDeviceConnectedByDeviceId(deviceId))
-                {
-                    LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but usb did not connected,cancel reconnect");
-                    return;
-                }
-
-                // The manager and the socket are read again under the lock, so a channel that
-                // another thread rebuilt while this one waited is not rebuilt twice.
-                messageManager = Device.Instance.MessageManager;
-                if (messageManager == null)
-                {
-                    LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but message manager instance is null,cancel reconnect");
-                    return;
-                }
-                socket = messageManager.GetHeartbeatChannel();
-                if (socket != null && socket.Connected)
-                {
-                    LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but message channel is closed,cancel reconnect");
-                    return;
-                }
-
-                try
-                {
-                    bool connected;
-                    TcpConnectionTask(deviceId, out connected);
-                    // A failed rebuild for the same device fires DISCONNECTED and reports a
-                    // disconnect to the listener.
-                    if (!connected && preDeviceId.Equals(deviceId))
+                    if (!preDeviceId.Equals(deviceId))
                     {
-                        Device.Instance.FireTcpStatusChanged(TcpStatus.DISCONNECTED);
-                        DisConnect();
-
+                        LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but prev id not equals current id,cancel reconnect");
+                        return;
                     }
-                    LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Tcp timeout,reconnect tcp server result:{0}" + connected.ToString());
+
+                    // A manually closed channel is not reconnected.
+                    if (socket.IsManualClose)
+                    {
+                        LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but  main channel is manusl close,cancel reconnect");
+                        return;
+                    }
+
+                    if (!AdbCommandHandler.CheckDeviceConnectedByDeviceId(deviceId))
+                    {
+                        LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but usb did not connected,cancel reconnect");
+                        return;
+                    }
+
+                    // The manager and the socket are read again under the lock, so a channel that
+                    // another thread rebuilt while this one waited is not rebuilt twice.
+                    messageManager = Device.Instance.MessageManager;
+                    if (messageManager == null)
+                    {
+                        LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but message manager instance is null,cancel reconnect");
+                        return;
+                    }
+                    socket = messageManager.GetHeartbeatChannel();
+                    if (socket != null && socket.Connected)
+                    {
+                        LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Get async lock,but message channel is closed,cancel reconnect");
+                        return;
+                    }
+
+                    try
+                    {
+                        bool connected;
+                        TcpConnectionTask(deviceId, out connected);
+                        // A failed rebuild for the same device fires DISCONNECTED and reports a
+                        // disconnect to the listener.
+                        if (!connected && preDeviceId.Equals(deviceId))
+                        {
+                            Device.Instance.FireTcpStatusChanged(TcpStatus.DISCONNECTED);
+                            DisConnect();
+
+                        }
+                        LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Tcp timeout,reconnect tcp server result:{0}" + connected.ToString());
+                    }
+                    catch (Exception ex)
+                    {
+                        LogHelper.LogInstance.Error<AdbConnectionMonitor>("Reconnect tcp server failed, throw exception:" + ex.ToString());
+                    }
                 }
-                catch (Exception ex)
-                {
-                    LogHelper.LogInstance.Error<AdbConnectionMonitor>("Reconnect tcp server failed, throw exception:" + ex.ToString());
-                }
+            }
+            finally
+            {
+                tempTimer?.Change(1000, 1000);
             }
         }
         #endregion

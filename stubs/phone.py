@@ -30,6 +30,7 @@ parser.add_argument('--version', type=int, help='versionCode of the installed ap
 parser.add_argument('--model', default='Stub_Phone', help='model name adb reports')
 parser.add_argument('--unauthorized', action='store_true', help='never accept adb\'s keys')
 parser.add_argument('--not-ready', type=int, default=0, help='how many appIsReady replies are false first')
+parser.add_argument('--keep-app', action='store_true', help='refuse to uninstall the app, as for a device admin')
 args = parser.parse_args()
 
 state = {'version': args.version, 'running': args.version is not None, 'broken': False, 'not_ready': args.not_ready}
@@ -209,6 +210,8 @@ def run(argv):
     if command == 'pm uninstall':
         if version is None:
             return 'Failure [DELETE_FAILED_INTERNAL_ERROR]\n'
+        if args.keep_app:
+            return 'Failure [DELETE_FAILED_DEVICE_POLICY_MANAGER]\n'
         stop_app()
         state['version'] = None
         return 'Success\n'

@@ -100,6 +100,11 @@ namespace AdbConnectionMonitor.Tests
                 Assert.Contains($"versionCode={Configurations.AppVersionCode} ", dumpsys);
                 Assert.Equal(1, phone.Count(SET_CONNECT_STATUS));
             }
+            using (Phone phone = new Phone(5623, "--version", "1", "--keep-app"))
+            {
+                WaitFor(() => Device.Instance.ID == phone.Serial);
+                Assert.Equal(10, phone.Count("shell: pm 'uninstall'"));
+            }
         }
 
         [Fact]
@@ -167,6 +172,10 @@ namespace AdbConnectionMonitor.Tests
                 phone.Signal(SIGUSR1);
                 WaitFor(() => phone.Count(SET_CONNECT_STATUS) == 2);
                 Assert.Equal(phone.Serial, Device.Instance.ID);
+                int beats = phone.Count("app: heartbeat");
+                WaitFor(() => phone.Count("app: heartbeat") > beats);
+                phone.Signal(SIGUSR1);
+                WaitFor(() => phone.Count(SET_CONNECT_STATUS) == 3);
             }
             using (Phone phone = new Phone(5615, "--version", Configurations.AppVersionCode.ToString()))
             {
