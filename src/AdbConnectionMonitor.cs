@@ -52,7 +52,7 @@ namespace evritra.mivenor.service.framework.devicemgt
         const int ANDROID_CMD_POINT = 38008;
         const int ANDROID_DATA_POINT = 38011;
 
-        const string LOCAL_ID_ADDRESS = "127.0.0.1";
+        const string LOCAL_IP_ADDRESS = "127.0.0.1";
 
         /// <summary>
         /// Thrown when a targeted adb command reports device-not-found or returns nothing while adb
@@ -432,7 +432,7 @@ namespace evritra.mivenor.service.framework.devicemgt
             string response = Device.Instance.DeviceOperator.Command(command, -1, deviceId);
             // A device-not-found error in the output aborts the connect through
             // AdbCommandNotExecutedProperly.
-            if (AdbCommandHandler.CheckDeviceConnectedByResponse(response))
+            if (AdbCommandHandler.CheckDeviceNotFoundByResponse(response))
             {
                 //机器人模拟器,存在问题：adb是连上的，但是添加-s指令失败，例如：adb -s 127.0.0.1.5555 uninstall 会提示device无法连接。
                 throw new AdbCommandNotExecutedProperly();
@@ -445,7 +445,7 @@ namespace evritra.mivenor.service.framework.devicemgt
             }
             command = "shell dumpsys package com.lmsa.lmsaappclient";
             response = Device.Instance.DeviceOperator.Command(command, -1, deviceId);
-            if (AdbCommandHandler.CheckDeviceConnectedByResponse(response))
+            if (AdbCommandHandler.CheckDeviceNotFoundByResponse(response))
             {
                 //机器人模拟器,存在问题：adb是连上的，但是添加-s指令失败，例如：adb -s 127.0.0.1.5555 uninstall 会提示device无法连接。
                 throw new AdbCommandNotExecutedProperly();
@@ -495,7 +495,7 @@ namespace evritra.mivenor.service.framework.devicemgt
             // Forwards a free local port to the phone's command port, then proves the channel with
             // a ping on a worker task. If no pingResponse arrives within millisecondsTimeout, the
             // manager is disposed and null is returned.
-            string cmdAddress = LOCAL_ID_ADDRESS;
+            string cmdAddress = LOCAL_IP_ADDRESS;
 
             Device.Instance.DeviceOperator.ForwardPort(deviceId, cmdPoint, port);
 
@@ -507,15 +507,15 @@ namespace evritra.mivenor.service.framework.devicemgt
                 {
                     Task.Factory.StartNew((object state) =>
                     {
-                        AutoResetEvent autoResetEvent2 = (AutoResetEvent)state;
+                        AutoResetEvent pingDone = (AutoResetEvent)state;
                         // The task checks the handle first because it may run after the wait has
                         // timed out and the using block has disposed the event.
-                        if (autoResetEvent2.SafeWaitHandle != null && !autoResetEvent2.SafeWaitHandle.IsInvalid && !autoResetEvent2.SafeWaitHandle.IsClosed)
+                        if (pingDone.SafeWaitHandle != null && !pingDone.SafeWaitHandle.IsInvalid && !pingDone.SafeWaitHandle.IsClosed)
                         {
-                            string message2 = string.Empty;
-                            if (msgRWriter.SendAndReceiveSync("ping", "pingResponse", null, Sequence.SingleInstance.New(), out message2))
+                            string pingReply = string.Empty;
+                            if (msgRWriter.SendAndReceiveSync("ping", "pingResponse", null, Sequence.SingleInstance.New(), out pingReply))
                             {
-                                autoResetEvent2.Set();
+                                pingDone.Set();
                             }
                         }
                     }, autoResetEvent);
@@ -538,7 +538,7 @@ namespace evritra.mivenor.service.framework.devicemgt
         private FileTransferManager CreateFileTransferManager(string deviceId)
         {
             int port = NetworkUtility.GetAvailablePort(10000, 20000);
-            IPEndPointInfo remoteEP = new IPEndPointInfo(LOCAL_ID_ADDRESS, port);
+            IPEndPointInfo remoteEP = new IPEndPointInfo(LOCAL_IP_ADDRESS, port);
             Device.Instance.FileServiceEndPoint = remoteEP;
             Device.Instance.DeviceOperator.ForwardPort(deviceId, ANDROID_DATA_POINT, port);
             return new FileTransferManager(remoteEP);
@@ -751,15 +751,15 @@ namespace evritra.mivenor.service.framework.devicemgt
             /// Matches an adb error that mentions a device not being found, for example error:
             /// device 'x' not found.
             /// </summary>
-            private static Regex sAdbConnectedRegex = new Regex(@"error[\s\S]*device[\s\S]*not\s+found\s*");
+            private static Regex sDeviceNotFoundRegex = new Regex(@"error[\s\S]*device[\s\S]*not\s+found\s*");
 
             /// <summary>
             /// Returns true when the response is that device-not-found error; callers treat true as
             /// a failed command.
             /// </summary>
-            public static bool CheckDeviceConnectedByResponse(string response)
+            public static bool CheckDeviceNotFoundByResponse(string response)
             {
-                return sAdbConnectedRegex.IsMatch(response);
+                return sDeviceNotFoundRegex.IsMatch(response);
             }
 
             /// <summary>

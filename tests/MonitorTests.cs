@@ -192,7 +192,7 @@ namespace AdbConnectionMonitor.Tests
         {
             MethodInfo check = typeof(evritra.mivenor.service.framework.devicemgt.AdbConnectionMonitor)
                 .GetNestedType("AdbCommandHandler", BindingFlags.NonPublic)
-                .GetMethod("CheckDeviceConnectedByResponse");
+                .GetMethod("CheckDeviceNotFoundByResponse");
             string notFound = Device.Instance.DeviceOperator.Command("shell pm list packages", -1, "emulator-5999");
             Assert.True((bool)check.Invoke(null, new object[] { notFound }));
             Assert.False((bool)check.Invoke(null, new object[] { "package:com.lmsa.lmsaappclient\n" }));
