@@ -73,7 +73,7 @@ namespace evritra.mivenor.service.framework.devicemgt
             m_AdbExeFileFullName = adbFileName;
         }
 
-        public string TAG => this.GetType().ToString();
+        public string TAG => GetType().ToString();
 
         /// <summary>
         /// The adb server is started first so the device manager has a server to watch, and the
@@ -113,7 +113,7 @@ namespace evritra.mivenor.service.framework.devicemgt
                     DisposeTimer();
                     OnDeviceConnected(this, new DeviceDataEventArgs(deviceData));
                     //自动重连定时器
-                    _timer = new System.Threading.Timer(TimeoutHandler, Device.Instance.ID, 1000, 1000);
+                    _timer = new Timer(TimeoutHandler, Device.Instance.ID, 1000, 1000);
                     break;
                 // Only the listener is told; the timer is not touched, so an existing reconnect
                 // timer keeps running.
@@ -186,7 +186,7 @@ namespace evritra.mivenor.service.framework.devicemgt
         /// </summary>
         private void OnDeviceDisconnected(object sender, DeviceDataEventArgs e)
         {
-            LogHelper.LogInstance.Debug<AdbConnectionMonitor>($"Adb device disconnected[ModelName:{e.Device.Model}],[Serial:{e.Device.Serial}],[State:{e.Device.State.ToString()}]:");
+            LogHelper.LogInstance.Debug<AdbConnectionMonitor>($"Adb device disconnected[ModelName:{e.Device.Model}],[Serial:{e.Device.Serial}],[State:{e.Device.State}]:");
             DisconnectHandler(e.Device.Serial);
             LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Disconnect handler event finished");
         }
@@ -247,7 +247,7 @@ namespace evritra.mivenor.service.framework.devicemgt
             try
             {
                 string deviceId = e.Device.Serial;
-                LogHelper.LogInstance.Debug<AdbConnectionMonitor>($"Found new adb device[ModelName:{e.Device.Model}],[Serial:{e.Device.Serial}],[State:{e.Device.State.ToString()}]:");
+                LogHelper.LogInstance.Debug<AdbConnectionMonitor>($"Found new adb device[ModelName:{e.Device.Model}],[Serial:{e.Device.Serial}],[State:{e.Device.State}]:");
                 // A stopped adb server is restarted before any device command is issued.
                 if (!AdbServer.Instance.GetStatus().IsRunning)
                 {
@@ -303,11 +303,11 @@ namespace evritra.mivenor.service.framework.devicemgt
                 try
                 {
                     var startAdbServerRes = AdbServer.Instance.StartServer(m_AdbExeFileFullName, true);
-                    LogHelper.LogInstance.Debug<AdbConnectionMonitor>($"Try restart adb service,result:{startAdbServerRes.ToString()}");
+                    LogHelper.LogInstance.Debug<AdbConnectionMonitor>($"Try restart adb service,result:{startAdbServerRes}");
                 }
                 catch (Exception exception)
                 {
-                    LogHelper.LogInstance.Error<AdbConnectionMonitor>($"Try restart adb service throw exception:{exception.ToString()}");
+                    LogHelper.LogInstance.Error<AdbConnectionMonitor>($"Try restart adb service throw exception:{exception}");
                 }
                 return false;
             }
@@ -471,7 +471,7 @@ namespace evritra.mivenor.service.framework.devicemgt
                             {
                                 int verCode = 0;
                                 int.TryParse(value, out verCode);
-                                bool ret = Configurations.AppVersionCode == verCode ? false : true;
+                                bool ret = Configurations.AppVersionCode != verCode;
                                 LogHelper.LogInstance.Debug<AdbConnectionMonitor>("private bool NeedInstallApk() exit,return value:" + ret.ToString());
                                 return ret;
                             }
@@ -491,16 +491,13 @@ namespace evritra.mivenor.service.framework.devicemgt
             //端口转换
             int port = NetworkUtility.GetAvailablePort(10000, 20000);
             //手机端
-            int cmdPoint = ANDROID_CMD_POINT;
             // Forwards a free local port to the phone's command port, then proves the channel with
             // a ping on a worker task. If no pingResponse arrives within millisecondsTimeout, the
             // manager is disposed and null is returned.
-            string cmdAddress = LOCAL_IP_ADDRESS;
-
-            Device.Instance.DeviceOperator.ForwardPort(deviceId, cmdPoint, port);
+            Device.Instance.DeviceOperator.ForwardPort(deviceId, ANDROID_CMD_POINT, port);
 
             //Pc端 消息收发者
-            MessageManager messageManager = new MessageManager(new IPEndPointInfo(cmdAddress, port));
+            MessageManager messageManager = new MessageManager(new IPEndPointInfo(LOCAL_IP_ADDRESS, port));
             using (MessageReaderAndWriter msgRWriter = messageManager.CreateMessageReaderAndWriter())
             {
                 using (AutoResetEvent autoResetEvent = new AutoResetEvent(false))
@@ -704,7 +701,7 @@ namespace evritra.mivenor.service.framework.devicemgt
                     if (propItems != null)
                     {
                         string value = propItems.Where(m => m.Key.Equals("isReady")).Select(m => m.Value.ToUpper()).FirstOrDefault();
-                        ret = ("TRUE").Equals(value) ? true : false;
+                        ret = "TRUE".Equals(value);
                         // FireDeviceReady is raised for the first parsed reply whatever its value,
                         // and again when readiness turns true. For example, replies false, false,
                         // true raise it with false and then true.
@@ -735,7 +732,7 @@ namespace evritra.mivenor.service.framework.devicemgt
             }
             catch (Exception ex)
             {
-                LogHelper.LogInstance.Error<AdbConnectionMonitor>($"Remove all forward  throw exception:{ex.ToString()}");
+                LogHelper.LogInstance.Error<AdbConnectionMonitor>($"Remove all forward  throw exception:{ex}");
             }
         }
 
@@ -823,8 +820,7 @@ namespace evritra.mivenor.service.framework.devicemgt
                 return;
             }
 
-            IMessageManager messageManager;
-            messageManager = Device.Instance.MessageManager;
+            IMessageManager messageManager = Device.Instance.MessageManager;
             if (messageManager == null)
             {
                 LogHelper.LogInstance.Debug<AdbConnectionMonitor>("Message manager instance is null,cancel reconnect");
