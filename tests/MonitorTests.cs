@@ -146,8 +146,8 @@ namespace AdbConnectionMonitor.Tests
             WaitFor(() => Device.Instance.ID == string.Empty);
             using (Phone phone = new Phone(5609, "--version", Configurations.AppVersionCode.ToString()))
             {
-                WaitFor(() => phone.Count(SET_CONNECT_STATUS) == 1);
-                Assert.Equal(phone.Serial, Device.Instance.ID);
+                WaitFor(() => Device.Instance.ID == phone.Serial);
+                Assert.Equal(1, phone.Count(SET_CONNECT_STATUS));
             }
         }
 
