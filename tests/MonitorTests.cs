@@ -223,9 +223,9 @@ namespace AdbConnectionMonitor.Tests
                 Device.Instance.CurrentStatus = DeviceStatus.USB_TYPE_CHANGE;
                 using (Phone phone = new Phone(5619, "--version", Configurations.AppVersionCode.ToString(), "--not-ready", "1"))
                 {
-                    WaitFor(() => phone.Count(SET_CONNECT_STATUS) == 1);
+                    WaitFor(() => Device.Instance.ChangeID == null);
+                    Assert.Equal(1, phone.Count(SET_CONNECT_STATUS));
                     Assert.Equal(DeviceStatus.USB_TYPE_CHANGE_SUCCESS, statuses[0]);
-                    Assert.Null(Device.Instance.ChangeID);
                 }
                 Device.Instance.ChangeID = "emulator-5620";
                 Device.Instance.CurrentStatus = DeviceStatus.USB_TYPE_CHANGE;
